@@ -1,5 +1,4 @@
 using QuaraNo.Cms.Common;
-using QuaraNo.Cms.Lucene.Common;
 using QuaraNo.Common.IO;
 using PathHelpers = QuaraNo.Common.IO.PathHelpers;
 
@@ -31,11 +30,18 @@ public class LuceneHelper:LuceneHelperBase
             
         var path = PathHelpers.Normalize(CmsApplicationInfo.PrivateStoragePath, "lucene");
             
-        // A missing folder fails here, so every indexer request fails instead of writing an index
-        // to an unknown place.
+        // A missing folder is created here; one that can't be had fails, so every indexer request
+        // fails instead of writing an index to an unknown place.
         if (!PathHelpers.DirectoryExists(path))
         {
-            throw new Exception($"Failed to get or create storage path for lucene index");
+            try
+            {
+                Directory.CreateDirectory(path);
+            }
+            catch (Exception e)
+            {
+                throw new Exception($"Failed to get or create storage path for lucene index", e);
+            }
         }
             
         return path;

@@ -2,7 +2,6 @@ using System.Collections;
 using Lucene.Net.Analysis;
 using Lucene.Net.Documents;
 using Lucene.Net.Search;
-using Lucene.Net.Search.Spell;
 
 namespace QuaraNo.Cms.Lucene;
 

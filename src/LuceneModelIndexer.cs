@@ -10,12 +10,10 @@ using Lucene.Net.Util;
 using QuaraNo.Cms.Common;
 using QuaraNo.Cms.Lucene.Exceptions;
 using QuaraNo.Cms.Lucene.Extensions;
-using QuaraNo.Cms.ModelExtensions;
 using QuaraNo.Common;
 using QuaraNo.Common.Extensions;
 using QuaraNo.Common.Lucene;
 using Directory = Lucene.Net.Store.Directory;
-using IOExtensions = QuaraNo.Common.IO.IOExtensions;
 
 namespace QuaraNo.Cms.Lucene;
 

@@ -219,14 +219,6 @@ namespace QuaraNo.Cms.Lucene
     }
 
 
-    public interface LuceneModelIndexerAnalyzers
-    {
-        Analyzer DefaultAnalyzer { get; }
-        Analyzer DefaultAnalyzerEN { get; }
-        Analyzer DefaultAnalyzerNL { get; }
-        Analyzer DefaultAnalyzerDE { get; }
-    }
-
     public abstract partial class LuceneModelIndexerBase : IDisposable, LuceneModelIndexerAnalyzers
     {
         public const LuceneVersion Version = LuceneVersion.LUCENE_48;
@@ -297,6 +289,11 @@ namespace QuaraNo.Cms.Lucene
 
         #region Storage
         public string? StoragePath { get; set; }
+
+        /// <summary>
+        /// The folder the index is written to; the model indexer opens it on first use.
+        /// </summary>
+        protected abstract global::Lucene.Net.Store.Directory Directory { get; }
 
         private int locked = 0;
         private IndexWriter? _indexWriter; // Protected with an monitor (lock ...)

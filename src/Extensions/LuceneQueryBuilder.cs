@@ -62,7 +62,7 @@ public class LuceneQueryBuilder
 		if (searchFieldValues != null)
 			searchQuery = CreateQuery(indexer, indexer.ModelProperties, searchFieldValues, occur);
 
-		return indexer.Search(indexer.IndexSearcher, searchQuery, filter);
+		return indexer.Search(indexer.IndexSearcher, searchQuery, filter, null);
 	}
 
 	/// <summary>

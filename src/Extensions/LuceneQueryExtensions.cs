@@ -6,7 +6,6 @@ using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Util;
 using QuaraNo.Cms.Common;
-using QuaraNo.Common.Collections;
 using QuaraNo.Common.Extensions;
 using Version = Lucene.Net.Util.LuceneVersion;
 
