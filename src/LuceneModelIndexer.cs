@@ -107,13 +107,7 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
         var reader = this.IndexSearcher.IndexReader;
         var result = new List<T>();
                 
-        for (int i = 0; i < reader.NumDocs; i++)
-        {
-            var doc = reader.Document(i);
-            var iResult = (T)DocumentToModel(doc);
-                    
-            result.Add(iResult);
-        }
+        reader.ForEach(doc => result.Add((T)DocumentToModel(doc)));
 
         return result;
     }
@@ -755,9 +749,9 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
 
         foreach (global::Lucene.Net.Documents.Field field in doc.Fields)
         {
-            // The document matches only when every one of its fields is a known index name; a
-            // field missing from the document does not cause a mismatch.
-            if (ModelProperties.FirstOrDefault(p => p.IndexName == field.Name) == null)
+            // The document matches only when every one of its fields is a known index name or its
+            // search copy; a field missing from the document does not cause a mismatch.
+            if (ModelProperties.FirstOrDefault(p => p.IndexName == field.Name || p.IndexName.SearchFieldName() == field.Name) == null)
             {
                 // If field not exists, it means that the document does not depicts the model and should not be used
                 return false;

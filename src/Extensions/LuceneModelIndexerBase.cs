@@ -61,10 +61,10 @@ namespace QuaraNo.Cms.Lucene.Extensions
                         // field at all.
                         if (!String.IsNullOrEmpty(stringValue = ((string)value).Slim()))
                         {
-                            // The raw value is indexed unstored under the plain name for exact
-                            // term lookups, and a second lowercased copy is stored under the
-                            // prefixed search name.
-                            doc.Add(new global::Lucene.Net.Documents.StringField(name, stringValue, global::Lucene.Net.Documents.Field.Store.NO));
+                            // The raw value is indexed and stored under the plain name for exact
+                            // term lookups and reading back, and a second lowercased copy is
+                            // stored under the prefixed search name.
+                            doc.Add(new global::Lucene.Net.Documents.StringField(name, stringValue, global::Lucene.Net.Documents.Field.Store.YES));
                             // Exact-match or unanalyzed fields keep the whole lowercased value as
                             // one term; otherwise the value is split into lowercase words and
                             // tokenized.
@@ -86,7 +86,7 @@ namespace QuaraNo.Cms.Lucene.Extensions
                     {
                         var intValue = ConvertValue.To<int?>(value);
                         if (intValue != null)
-                            indexField = new global::Lucene.Net.Documents.Int32Field(name, intValue.Value, global::Lucene.Net.Documents.Field.Store.NO);
+                            indexField = new global::Lucene.Net.Documents.Int32Field(name, intValue.Value, global::Lucene.Net.Documents.Field.Store.YES);
                         break;
                     }
                 case TypeCode.UInt32:
@@ -98,7 +98,7 @@ namespace QuaraNo.Cms.Lucene.Extensions
                     {
                         var longValue = ConvertValue.To<long?>(value);
                         if (longValue != null)
-                            indexField = new global::Lucene.Net.Documents.Int64Field(name, longValue.Value, global::Lucene.Net.Documents.Field.Store.NO);
+                            indexField = new global::Lucene.Net.Documents.Int64Field(name, longValue.Value, global::Lucene.Net.Documents.Field.Store.YES);
                         break;
                     }
                 case TypeCode.Single:
@@ -108,7 +108,7 @@ namespace QuaraNo.Cms.Lucene.Extensions
                         var doubleValue = ConvertValue.To<double?>(value);
                         if (doubleValue != null)
                         {
-                            var doubleField = new global::Lucene.Net.Documents.DoubleField(name, doubleValue.Value, global::Lucene.Net.Documents.Field.Store.NO);
+                            var doubleField = new global::Lucene.Net.Documents.DoubleField(name, doubleValue.Value, global::Lucene.Net.Documents.Field.Store.YES);
                             doubleField.SetDoubleValue(doubleValue.Value);
                             indexField = doubleField;
                         }

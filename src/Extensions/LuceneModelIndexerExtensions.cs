@@ -34,11 +34,13 @@ namespace QuaraNo.Cms.Lucene.Extensions
 
         public static IndexReader ForEach(this IndexReader indexReader, Action<global::Lucene.Net.Documents.Document> action)
         {
-            // Iterates doc ids below NumDocs, which excludes deleted documents from the count but
-            // not from the id range.
-            for (int i = 0; i < indexReader.NumDocs; i++)
+            // Deleted documents keep their ids until a merge, so all ids below MaxDoc are visited
+            // and those that are not live are skipped.
+            var liveDocs = MultiFields.GetLiveDocs(indexReader);
+            for (int i = 0; i < indexReader.MaxDoc; i++)
             {
-                action?.Invoke(indexReader.Document(i));
+                if (liveDocs == null || liveDocs.Get(i))
+                    action?.Invoke(indexReader.Document(i));
             }
             return indexReader;
         }
