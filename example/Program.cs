@@ -28,6 +28,6 @@ public class Product
     [LuceneIndex(Analyze = false)]
     public int Stock { get; set; }
 
-    [LuceneIndex(Filter = true)]
+    [LuceneIndex(Filter = true, Analyze = false)]
     public bool Active { get; set; }
 }

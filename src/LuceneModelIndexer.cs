@@ -392,14 +392,14 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
     {
         var searchFieldVaues = GetUniqueInResultProperties(model);
 
-        // A model without UniqueInResult fields cannot be matched, so nothing is deleted. Deletes
-        // here are not committed; they become visible with the next commit, such as in
-        // AddOrUpdateDocument.
+        // A model without UniqueInResult fields cannot be matched, so nothing is deleted. The
+        // delete is committed at once, as in AddOrUpdateDocument.
         if (searchFieldVaues.IsEmpty() == false)
         {
             Query query = this.QueryBuilder.CreateQuery<T>(this, ModelProperties, searchFieldVaues);
 
             this.IndexWriter.DeleteDocuments(query);
+            this.IndexWriter.Commit();
 
         }
 
@@ -608,8 +608,8 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
         Filter? queryFilter = null;
         if (filterFieldValues.IsEmpty() == false)
         {
-            // The Occur passed here is not used by the overload it reaches; the query builder
-            // alone decides how the clauses are combined.
+            // MUST makes every filter value narrow the results, while search values left to the
+            // default SHOULD only rank them.
             var filterQuery = CreateAndPopulateQuery(this, ModelProperties.ToList(), filterFieldValues, Occur.MUST);
             if (filterQuery.Count() > 0)
             {
@@ -635,7 +635,7 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
     public virtual BooleanQuery? CreateAndPopulateQuery(LuceneModelIndexerAnalyzers analyzers, List<LuceneModelIndexerField> properties, Dictionary<string, object> searchFieldValue, Occur? occur)
     {
 
-        return  this.QueryBuilder.CreateQuery<T>(this, properties, searchFieldValue) as BooleanQuery;
+        return  this.QueryBuilder.CreateQuery<T>(this, properties, searchFieldValue, occur ?? Occur.SHOULD) as BooleanQuery;
     }
 
 

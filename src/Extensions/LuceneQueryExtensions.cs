@@ -26,7 +26,7 @@ public static class LuceneQueryExtensions
 		if (queryString.IsEmpty())
 			return;
 
-		var queryParser = new QueryParser(Version.LUCENE_48, field.IndexName, analyzer);
+		var queryParser = new QueryParser(Version.LUCENE_48, field.IndexName.SearchFieldName(), analyzer);
 		var queryResult = new BooleanQuery();
 
 		queryString.ForEach(s =>
