@@ -48,10 +48,9 @@ public abstract class LuceneHelperBase
 
 
     /// <summary>
-    /// Reads the dictionary without the lock, so a registration running at the same time can change
-    /// the keys while they are copied.
+    /// Copies the keys under the lock that Get registers with.
     /// </summary>
-    public List<Type> RegisteredTypes => Indexers.Keys.ToList();
+    public List<Type> RegisteredTypes { get { lock (typeof(LuceneHelperBase)) return Indexers.Keys.ToList(); } }
         
     /// <summary>
     /// Returns null rather than creating an indexer when the type has not been requested through
@@ -59,12 +58,15 @@ public abstract class LuceneHelperBase
     /// </summary>
     public LuceneIndexer? GetExistingIndexer(Type modelType)
     { 
-        if (!this.Indexers.ContainsKey(modelType))
+        lock (typeof(LuceneHelperBase))
         {
-            return null;
-        }
+            if (!this.Indexers.ContainsKey(modelType))
+            {
+                return null;
+            }
 
-        return this.Indexers[modelType];
+            return this.Indexers[modelType];
+        }
     }
         
     private Dictionary<Type, LuceneIndexer> Indexers { get; set; } = new Dictionary<Type, LuceneIndexer>();

@@ -104,10 +104,11 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
     public virtual List<T> ReadIndex()
             
     {
-        var reader = this.IndexSearcher.IndexReader;
+        var searcher = this.IndexSearcher;
         var result = new List<T>();
                 
-        reader.ForEach(doc => result.Add((T)DocumentToModel(doc)));
+        try { searcher.IndexReader.ForEach(doc => result.Add((T)DocumentToModel(doc))); }
+        finally { this.SearcherManager.Release(searcher); }
 
         return result;
     }
@@ -556,7 +557,9 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
 
         
 
-        return Search(IndexSearcher, queryPart, filter, maxResult);
+        var searcher = IndexSearcher;
+        try { return Search(searcher, queryPart, filter, maxResult); }
+        finally { SearcherManager.Release(searcher); }
 
     }
 
@@ -617,7 +620,9 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
             }
         }
 
-        return Search(IndexSearcher, query, queryFilter, startRow, maxResult);
+        var searcher = IndexSearcher;
+        try { return Search(searcher, query, queryFilter, startRow, maxResult); }
+        finally { SearcherManager.Release(searcher); }
 
     }
 
@@ -648,8 +653,7 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
     /// <returns></returns>
     public virtual List<T>? Search(IndexSearcher indexSearcher, Query query, Filter queryFilter, int? maxResults)
     {
-        // Uses the indexer's own searcher, not the indexSearcher argument.
-        return Search(IndexSearcher, query, queryFilter, null, maxResults);
+        return Search(indexSearcher, query, queryFilter, null, maxResults);
     }
 
     /// <summary>

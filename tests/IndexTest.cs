@@ -8,14 +8,17 @@ public enum Kind { Bag, Computer, Book }
 
 public class Product : LuceneScoreModel
 {
-    [LuceneIndex(UniqueInResult = true, ExactMatch = true)]
+    [LuceneIndex(UniqueInResult = true, ExactMatch = true, Weight = FieldWeight.High)]
     public string? Sku { get; set; }
 
     [LuceneIndex]
     public string? Name { get; set; }
 
-    [LuceneIndex(Analyze = false)]
+    [LuceneIndex(Analyze = false, Weight = FieldWeight.Low)]
     public int Stock { get; set; }
+
+    [LuceneIndex(ExactMatch = true)]
+    public char Grade { get; set; }
 
     [LuceneIndex(Analyze = false)]
     public double Price { get; set; }
@@ -52,7 +55,7 @@ public abstract class IndexTest : IDisposable
     [
         new() { Sku = "A-1", Name = "Red laptop bag", Stock = 5, Price = 19.5, Added = new DateTime(2024, 3, 15, 9, 30, 7), Active = true, Kind = Kind.Bag, Tags = ["sale", "red"] },
         new() { Sku = "A-2", Name = "Blue laptop", Stock = 2, Price = 899, Added = new DateTime(2023, 12, 1, 18, 0, 59), Active = true, Kind = Kind.Computer, Tags = ["new", "bag"] },
-        new() { Sku = "B-1", Name = "Cooking book", Stock = 0, Price = 12.25, Added = new DateTime(2022, 1, 2, 3, 4, 5), Active = false, Kind = Kind.Book, Tags = ["sale"] },
+        new() { Sku = "B-1", Name = "Cooking book", Stock = 0, Price = 12.25, Added = new DateTime(2022, 1, 2, 3, 4, 5), Active = false, Kind = Kind.Book, Tags = ["sale"], Grade = 'B' },
     ];
 
     protected LuceneModelIndexer<Product> Indexed()

@@ -51,6 +51,7 @@ public class SearchTests : IndexTest
         Assert.Equal(["A-2"], Skus(indexer.QueryIndex(new Dictionary<string, object?> { ["Stock"] = 2 })));
         Assert.Equal(["B-1"], Skus(indexer.QueryIndex(new Dictionary<string, object?> { ["Price"] = 12.25 })));
         Assert.Equal(["B-1"], Skus(indexer.QueryIndex(new Dictionary<string, object?> { ["Kind"] = Kind.Book })));
+        Assert.Equal(["B-1"], Skus(indexer.QueryIndex(new Dictionary<string, object?> { ["Grade"] = 'B' })));
         Assert.Equal(["A-1"], Skus(indexer.QueryIndex(new Dictionary<string, object?> { ["Added"] = products[0].Added })));
         Assert.Equal(["A-1", "B-1"], Skus(indexer.QueryIndex(new Dictionary<string, object?> { ["Tags"] = "sale" })).Order());
         Assert.Equal(["A-1"], Skus(indexer.QueryIndex(new Dictionary<string, object?> { ["Tags"] = "sale", ["Active"] = true })));
@@ -110,8 +111,27 @@ public class SearchTests : IndexTest
         Assert.Equal(["B-1"], Skus(indexer.Search(indexer.IndexSearcher, populated, null!, null)));
 
         var combined = new BooleanQuery();
-        combined.AppendToQueryCombinedMust(indexer.DefaultAnalyzer, indexer.ModelProperties.First(p => p.IndexName == "Name"), ["laptop", "red"]);
+        combined.AppendToQueryCombinedMust(indexer.DefaultAnalyzer, indexer.ModelProperties.First(p => p.IndexName == "Name"), ["laptop", "red", "red/bag"]);
         Assert.Equal(["A-1"], Skus(indexer.Search(indexer.IndexSearcher, combined, null!, null)));
+    }
+
+    [Fact]
+    public void ReadsAndSearches_ReleaseTheirSearchers()
+    {
+        var indexer = Indexed();
+        var old = indexer.IndexSearcher;
+        indexer.SearcherManager.Release(old);
+
+        indexer.ReadIndex();
+        _ = indexer.Count;
+        indexer.DistinctValue<int>("Stock");
+        indexer.QueryIndex("bag");
+        indexer.QueryIndex(new Dictionary<string, object>(), new Dictionary<string, object> { ["Active"] = true }, 0, 10);
+        new LuceneQueryBuilder().Query(indexer, new Dictionary<string, object> { ["Name"] = "bag" }, null!);
+        indexer.AddOrUpdateDocument(new Product { Sku = "C-1" });
+
+        Assert.Equal(4, indexer.Count);
+        Assert.Equal(0, old.IndexReader.RefCount);
     }
 
     [Fact]

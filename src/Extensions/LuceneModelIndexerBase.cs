@@ -121,12 +121,13 @@ namespace QuaraNo.Cms.Lucene.Extensions
                 return;
 
             // Medium weight and any other value keep the default boost of 1; boost applies only to
-            // the final field, never to the plain StringField added earlier.
-            if (!skipBoost)
+            // the final field, never to the plain StringField added earlier, and only where the
+            // field keeps norms, as Lucene refuses a boost on numeric and untokenized fields.
+            if (!skipBoost && !indexField.IndexableFieldType.OmitNorms)
             {
                 switch (weight)
                 {
-                    case FieldWeight.Low: indexField.Boost = 2; break;
+                    case FieldWeight.Low: indexField.Boost = 0.5f; break;
                     case FieldWeight.High: indexField.Boost = 4; break;
                 }
             }
@@ -341,7 +342,15 @@ namespace QuaraNo.Cms.Lucene
             }
         }
 
-        public virtual int Count { get { return IndexSearcher.IndexReader.NumDocs; } }
+        public virtual int Count
+        {
+            get
+            {
+                var searcher = IndexSearcher;
+                try { return searcher.IndexReader.NumDocs; }
+                finally { SearcherManager.Release(searcher); }
+            }
+        }
 
         protected virtual IndexWriter IndexWriter
         {
@@ -487,8 +496,8 @@ namespace QuaraNo.Cms.Lucene
                         // Must produce the same form as the indexed search field, otherwise
                         // queries miss.
                         return exactMatch ?
-                            ((string)value).UnicodeToLatinLowercase() :
-                            DocumentExtensions.PrepareStringValueAsField((string)value);
+                            value.ToString()!.UnicodeToLatinLowercase() :
+                            DocumentExtensions.PrepareStringValueAsField(value.ToString()!);
                     }
                 case TypeCode.Boolean:
                     return (bool)value ? 1 : 0;

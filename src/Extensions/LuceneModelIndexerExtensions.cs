@@ -16,18 +16,25 @@ namespace QuaraNo.Cms.Lucene.Extensions
         public static List<TV?> DistinctValue<TV>(this LuceneIndexer indexer, string fieldName)
         {
             var foundSet = new HashSet<TV?>();
-            // Acquires a searcher without releasing it back to the manager.
-            var indexReader = indexer.IndexSearcher.IndexReader;
 
             var property = indexer.ModelProperties.FirstOrDefault(m => m.IndexName == fieldName)
                                 ?? throw new Exception($"Field {fieldName} not found");
+            var searcher = indexer.IndexSearcher;
+            var indexReader = searcher.IndexReader;
 
-            indexReader.ForEach(document =>
+            try
             {
-                var value = document.GetValue<TV>(property);
-                if (value != null)
-                    foundSet.Add(value);
-            });
+                indexReader.ForEach(document =>
+                {
+                    var value = document.GetValue<TV>(property);
+                    if (value != null)
+                        foundSet.Add(value);
+                });
+            }
+            finally
+            {
+                indexer.SearcherManager.Release(searcher);
+            }
 
             return foundSet.ToList();
         }

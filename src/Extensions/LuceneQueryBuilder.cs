@@ -62,7 +62,9 @@ public class LuceneQueryBuilder
 		if (searchFieldValues != null)
 			searchQuery = CreateQuery(indexer, indexer.ModelProperties, searchFieldValues, occur);
 
-		return indexer.Search(indexer.IndexSearcher, searchQuery, filter, null);
+		var searcher = indexer.IndexSearcher;
+		try { return indexer.Search(searcher, searchQuery, filter, null); }
+		finally { indexer.SearcherManager.Release(searcher); }
 	}
 
 	/// <summary>

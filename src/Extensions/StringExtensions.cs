@@ -40,8 +40,8 @@ public static class StringExtensions
 					return output.ToString();
 				default:
 
-					//Ignore control characters
-					if (char.IsControl(item))
+					//Ignore control characters other than whitespace such as a tab
+					if (char.IsControl(item) && !char.IsWhiteSpace(item))
 					{
 						//ignore
 						spacing = false;
@@ -87,7 +87,7 @@ public static class StringExtensions
 	/// The backslash must stay first. If it came later, the backslashes added for other characters
 	/// would be escaped a second time.
 	/// </summary>
-	private static readonly string[] specialLuceneCharacters = ["\\", "+", "-", "&&", "||", "!", "(", ")", "{", "}", "[", "]", "^", "\"", "~", "*", "?", ":"];
+	private static readonly string[] specialLuceneCharacters = ["\\", "+", "-", "&&", "||", "!", "(", ")", "{", "}", "[", "]", "^", "\"", "~", "*", "?", ":", "/"];
 
 	public static string EscapeSpecialCharacters(this string txt)
 	{
