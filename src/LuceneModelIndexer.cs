@@ -391,13 +391,13 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
     /// <param name="model"></param>
     public virtual void DeleteFromIndex(T model)
     {
-        var searchFieldVaues = GetUniqueInResultProperties(model);
+        var searchFieldValues = GetUniqueInResultProperties(model);
 
         // A model without UniqueInResult fields cannot be matched, so nothing is deleted. The
         // delete is committed at once, as in AddOrUpdateDocument.
-        if (searchFieldVaues.IsEmpty() == false)
+        if (searchFieldValues.IsEmpty() == false)
         {
-            Query query = this.QueryBuilder.CreateQuery<T>(this, ModelProperties, searchFieldVaues);
+            Query query = this.QueryBuilder.CreateQuery<T>(this, ModelProperties, searchFieldValues);
 
             this.IndexWriter.DeleteDocuments(query);
             this.IndexWriter.Commit();
@@ -716,24 +716,24 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
                 continue;
             }
 
-            // isUnique is set when an earlier result has the same value in any one unique field,
+            // isDuplicate is set when an earlier result has the same value in any one unique field,
             // and such a hit is then skipped; the first hit for a value is kept, so the higher
             // score wins. Removing repeats happens after paging, so a page can hold fewer than
             // maxRows models.
-            bool isUnique = false;
+            bool isDuplicate = false;
             foreach (var existingResult in result)
             {
                 foreach (var uniqueField in uniqueFields)
                 {
                     if (Equals(uniqueField.Property.GetValue(existingResult), uniqueField.Property.GetValue(iResult)))
                     {
-                        isUnique = true;
+                        isDuplicate = true;
                         break;
                     }
                 }
             }
 
-            if (!isUnique)
+            if (!isDuplicate)
             {
                 result.Add(iResult);
             }

@@ -1,9 +1,9 @@
 namespace QuaraNo.Cms.Lucene.Exceptions;
 
 /// <summary>
-/// The type parameter only gives a separate exception type per indexer type. It carries no extra
+/// The type parameter only gives a separate exception type per model type. It carries no extra
 /// data.
 /// </summary>
-public class IndexDoesNotExistException<I> : Exception where I : new()
+public class IndexDoesNotExistException<T> : Exception where T : new()
 {
 }

@@ -227,7 +227,7 @@ namespace QuaraNo.Cms.Lucene
         #region Dispose
         public virtual void Dispose()
         {
-            _SearcherManager?.Dispose();
+            _searcherManager?.Dispose();
             _indexWriter?.Dispose();
             _defaultAnalyzer?.Dispose();
             _defaultAnalyzerEN?.Dispose();
@@ -298,7 +298,7 @@ namespace QuaraNo.Cms.Lucene
 
         private int locked = 0;
         private IndexWriter? _indexWriter; // Protected with an monitor (lock ...)
-        private SearcherManager? _SearcherManager; // Protected with an monitor (lock ...)
+        private SearcherManager? _searcherManager; // Protected with an monitor (lock ...)
 
         /// <summary>
         /// Double-checked initialization: the writer is the marker, so all analyzers are assigned
@@ -327,10 +327,10 @@ namespace QuaraNo.Cms.Lucene
                 _indexWriter = new IndexWriter(Directory, indexConfig);
                 // true applies pending deletes, so searchers opened through this manager see
                 // writer changes after a refresh.
-                _SearcherManager = new SearcherManager(_indexWriter, true, null);
+                _searcherManager = new SearcherManager(_indexWriter, true, null);
             }
         }
-        public virtual SearcherManager SearcherManager { get { Init(); return _SearcherManager!; } }
+        public virtual SearcherManager SearcherManager { get { Init(); return _searcherManager!; } }
         public virtual IndexSearcher IndexSearcher
         {
             get
