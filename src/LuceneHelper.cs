@@ -1,6 +1,5 @@
 using QuaraNo.Cms.Common;
 using QuaraNo.Common.IO;
-using PathHelpers = QuaraNo.Common.IO.PathHelpers;
 
 namespace QuaraNo.Cms.Lucene;
 
@@ -40,7 +39,7 @@ public class LuceneHelper:LuceneHelperBase
             }
             catch (Exception e)
             {
-                throw new Exception($"Failed to get or create storage path for lucene index", e);
+                throw new Exception("Failed to get or create storage path for lucene index", e);
             }
         }
             

@@ -141,7 +141,7 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
                 continue;
             }
 
-            var luceneIndex = (LuceneIndexAttribute?)prop.GetCustomAttribute(typeof(LuceneIndexAttribute));
+            var luceneIndex = prop.GetCustomAttribute<LuceneIndexAttribute>();
 
             if (luceneIndex == null)
             {
@@ -602,9 +602,6 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
             throw new IndexDoesNotExistException<T>();
         }
             
-        var defaultAnalyzer = this.DefaultAnalyzer;
-        var modelProperties = ModelProperties;
-
         // With no search values all documents match, so filters alone can list the index.
         Query query = searchFieldValues.IsEmpty() == false ? CreateAndPopulateQuery(this, ModelProperties, searchFieldValues) : new MatchAllDocsQuery();
 
@@ -697,8 +694,7 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
         foreach (var res in resultDocs.ScoreDocs.Skip(startRow).Take(maxRows))
         {
 
-            Document doc;
-            doc = indexSearcher.Doc(res.Doc);
+            var doc = indexSearcher.Doc(res.Doc);
 
             var iResult = (T)DocumentToModel(doc);
 
@@ -707,7 +703,7 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
             // best score comes from all hits, not just this page.
             if (this.IsLuceneScoreModel)
             {
-                ((LuceneScoreModel)((object)iResult)).Score = res.Score / resultDocs.MaxScore;
+                ((LuceneScoreModel)iResult).Score = res.Score / resultDocs.MaxScore;
             }
 
             if (result.Count == 0 || uniqueFields.IsEmpty())
@@ -751,7 +747,7 @@ public class LuceneModelIndexer<T> : LuceneModelIndexerBase, LuceneIndexer<T>, L
     public virtual bool MatchDocumentWithModel(Document doc)
     {
 
-        foreach (global::Lucene.Net.Documents.Field field in doc.Fields)
+        foreach (var field in doc.Fields)
         {
             // The document matches only when every one of its fields is a known index name or its
             // search copy; a field missing from the document does not cause a mismatch.

@@ -108,9 +108,7 @@ namespace QuaraNo.Cms.Lucene.Extensions
                         var doubleValue = ConvertValue.To<double?>(value);
                         if (doubleValue != null)
                         {
-                            var doubleField = new global::Lucene.Net.Documents.DoubleField(name, doubleValue.Value, global::Lucene.Net.Documents.Field.Store.YES);
-                            doubleField.SetDoubleValue(doubleValue.Value);
-                            indexField = doubleField;
+                            indexField = new global::Lucene.Net.Documents.DoubleField(name, doubleValue.Value, global::Lucene.Net.Documents.Field.Store.YES);
                         }
                         break;
                     }
@@ -198,7 +196,7 @@ namespace QuaraNo.Cms.Lucene
     /// <summary>
     /// Describes how one model property is written to and read from the index.
     /// </summary>
-    public class LuceneModelIndexerField()
+    public class LuceneModelIndexerField
     {
         public FieldWeight Weight { get; set; } = FieldWeight.Medium;
         public bool? Wildcard { get; set; } = true;
@@ -410,7 +408,7 @@ namespace QuaraNo.Cms.Lucene
                 if (indexProperty != null)
                 {
                     var value = property.GetValue(model);
-                    if (value != null && value != null && value != DBNull.Value)
+                    if (value != null && value != DBNull.Value)
                     {
                         result.Add(indexProperty.IndexName, value);
                     }
@@ -527,7 +525,7 @@ namespace QuaraNo.Cms.Lucene
     }
 
     [Obsolete("MultipleModelSearcher is not current usable with the LuceneQueryBuilder", true)]
-    public class MultipleModelSearcher()
+    public class MultipleModelSearcher
     {
     }
 

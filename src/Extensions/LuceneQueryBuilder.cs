@@ -20,16 +20,14 @@ public class LuceneQueryBuilder
 	public virtual List<T> Query<T>(LuceneModelIndexer<T> indexer, Dictionary<string, object> searchFieldValues)
 		where T : class, new()
 	{
-		var properties = indexer.ModelProperties;
-		return Query(indexer, properties, searchFieldValues, null);
+		return Query(indexer, indexer.ModelProperties, searchFieldValues, null);
 	}
 
 	public virtual List<T> Query<T>(LuceneModelIndexer<T> indexer, Dictionary<string, object> searchFieldValues,
 		Dictionary<string, object>? filterFieldValues)
 		where T : class, new()
 	{
-		var properties = indexer.ModelProperties;
-		return Query(indexer, properties, searchFieldValues, filterFieldValues);
+		return Query(indexer, indexer.ModelProperties, searchFieldValues, filterFieldValues);
 	}
 
 	public virtual List<T> Query<T>(LuceneModelIndexer<T> indexer, List<LuceneModelIndexerField> properties,
